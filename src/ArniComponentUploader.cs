@@ -1074,11 +1074,9 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
 
                 if (m_bFailed || bIsDone)
                 {
-                    // The event is detached from the proxy before the null check below. If the
-                    // proxy is already null here, this line throws a NullReferenceException.
-                    m_ocaFirmwareManagerProxy.ResponseReceived -= OnOcaResponseReceived;
                     if (null != m_ocaFirmwareManagerProxy)
                     {
+                        m_ocaFirmwareManagerProxy.ResponseReceived -= OnOcaResponseReceived;
                         m_ocaFirmwareManagerProxy.Dispose();
                         m_ocaFirmwareManagerProxy = null;
                     }

@@ -1,7 +1,5 @@
 using Ixdalin.CAP.OCP.Data;
-using OmneoTools.Omneo.Helpers;
 using OCP.FirmwareUpload.Interfaces;
-using OCP.FirmwareUpload.Upload;
 using OCP.FirmwareUpload.Upload.UploadManager;
 using Ixdalin.Dalrenex.FirmwareUploadTool.Interfaces;
 
