@@ -107,9 +107,11 @@ namespace Oca.Occ.DataTypes.Framework
 
 namespace Oca.Occ.DataTypes.Management
 {
+    /// <summary>
+    /// A component of the device by number, as the manufacturer numbers them.
+    /// </summary>
     public enum OcaComponent : ushort
     {
-        BootLoader = 0,
     }
 
     [Flags]
