@@ -114,7 +114,8 @@ namespace DeviceStandIn
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            // Dispose stops the listener, maybe before this thread has begun to accept.
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
             {
             }
         }

@@ -222,6 +222,10 @@ namespace ProtocolStandIns
     {
         private readonly Dictionary<int, FrameConnection> m_connections = new Dictionary<int, FrameConnection>();
         private int m_lastID;
+        /// <summary>
+        /// Held while a session is closed and while its loss is told, so the two never overlap.
+        /// </summary>
+        private readonly object m_closing = new object();
 
         /// <summary>
         /// Raised when the device drops a session's connection; not raised by Close.
@@ -241,8 +245,11 @@ namespace ProtocolStandIns
             }
             connection.Closed += () =>
             {
-                if (null != Remove(id))
-                    ConnectionLost?.Invoke(id);
+                lock (m_closing)
+                {
+                    if (null != Remove(id))
+                        ConnectionLost?.Invoke(id);
+                }
             };
             connection.StartReceiving();
             return id;
@@ -282,9 +289,15 @@ namespace ProtocolStandIns
             }
         }
 
+        /// <summary>
+        /// Closes a session; once this returns, no handler of its loss is still running.
+        /// </summary>
         public void Close(int id)
         {
-            Remove(id)?.Dispose();
+            lock (m_closing)
+            {
+                Remove(id)?.Dispose();
+            }
         }
 
         private FrameConnection Remove(int id)
