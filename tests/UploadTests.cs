@@ -115,6 +115,23 @@ namespace FirmwareUploadTool.Tests
             Assert.Empty(Directory.GetFiles(m_folder));
         }
 
+        [Fact]
+        public void RegistrationTypeTurningOcaBeforeEndStepFailsUpload()
+        {
+            // The step after the last packet verifies the image over OCP; then the device is looked
+            // up as OCA, so the end step takes the OCA branch, where no OCA proxy exists.
+            bool allSent = false;
+            List<FirmwareUploadStatus> statuses = Upload(new ArniAPIUploader(), "_ocp._tcp.", m_device.Port, m_image, Crc(m_image),
+                afterStep: manager =>
+                {
+                    if (allSent)
+                        manager.RegisterDevice(HOST, "_oca._tcp.", "local.");
+                    allSent = 80.0 == m_lastProgress;
+                });
+
+            Assert.Equal(new[] { FirmwareUploadStatus.Running, FirmwareUploadStatus.Failed }, statuses);
+        }
+
         private string[] Start(string component, string registrationType, params string[] pskIdentity)
         {
             string file = Path.Combine(m_folder, "image");
@@ -128,15 +145,15 @@ namespace FirmwareUploadTool.Tests
         /// Runs an uploader as the start does, and returns the statuses it reported.
         /// </summary>
         private List<FirmwareUploadStatus> Upload(IFirmwareImageUploader uploader, string registrationType, int port, byte[] image, int crc,
-            bool withManager = true, Action onProgress = null)
+            bool withManager = true, Action onProgress = null, Action<FirmwareUploadManager> afterStep = null)
         {
             List<FirmwareUploadStatus> statuses = new List<FirmwareUploadStatus>();
+            FirmwareUploadManager manager = new FirmwareUploadManager(null);
+            manager.RegisterDevice(HOST, registrationType, "local.");
             using (uploader)
             {
                 if (withManager)
                 {
-                    FirmwareUploadManager manager = new FirmwareUploadManager(null);
-                    manager.RegisterDevice(HOST, registrationType, "local.");
                     ((IFirmwareUploadManagerUser)uploader).SetFirmwareUploadManager(manager);
                 }
                 uploader.HostOrIpAddress = HOST;
@@ -151,6 +168,7 @@ namespace FirmwareUploadTool.Tests
 
                 while (uploader.ExecuteUploadStep())
                 {
+                    afterStep?.Invoke(manager);
                 }
             }
             return statuses;
