@@ -389,7 +389,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
             if (null == m_data || 0 == m_data.Length)
             {
                 OcfHostInterface.LogWarning("No data to be sent to {0}:{1} for component {2}",
-                    HostOrIpAddress, Port, (DataTypes.OmneoComponent)(UInt16)ComponentType);
+                    HostOrIpAddress, Port, (DataTypes.OmneoComponent)ComponentType);
                 ok = false;
             }
 
@@ -490,7 +490,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_ocpFirmwareManagerProxy = new ArniDeviceFirmwareManagerProxy(sessionID);
 
                     OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
 
                     OcpStatus answer = m_ocpFirmwareManagerProxy.BeginARNIImageUpdate();
 
@@ -503,7 +503,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Finished;
                         OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed (rc = {3})",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                     }
                 }
                 else
@@ -511,7 +511,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_bFailed = true;
                     m_uploadState = UploadState.Finished;
                     OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed (No connection available)",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(deviceRegistrationType, StringComparison.OrdinalIgnoreCase)
@@ -525,9 +525,9 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_ocaFirmwareManagerProxy = new OcaFirmwareManagerProxy(sessionID);
 
                     OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
 
-                    OcaStatus answer = m_ocaFirmwareManagerProxy.BeginActiveImageUpdate((OcaComponent)(UInt16)ComponentType);
+                    OcaStatus answer = m_ocaFirmwareManagerProxy.BeginActiveImageUpdate((OcaComponent)ComponentType);
 
                     if (OcaStatus.OK == answer)
                     {
@@ -538,7 +538,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Finished;
                         OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed (rc = {3})",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                     }
                 }
                 else
@@ -546,7 +546,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_bFailed = true;
                     m_uploadState = UploadState.Finished;
                     OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed (No connection available)",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
             }
             else
@@ -592,7 +592,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_bFailed = true;
                     m_uploadState = UploadState.Finished;
                     OcfHostInterface.LogError("Device not in updating state to upload {0} on {1}:{2}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(deviceRegistrationType, StringComparison.OrdinalIgnoreCase)
@@ -619,7 +619,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     m_bFailed = true;
                     m_uploadState = UploadState.Finished;
                     OcfHostInterface.LogError("Device not in updating state to upload {0} on {1}:{2}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
             }
             else
@@ -673,7 +673,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Ending;
                         OcfHostInterface.LogError("Could not asynchronously send out packet {0} for {1} to {2}:{3}",
-                            m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                         OcpCommandHandlerController.Instance.ResponseReceived -= OnOcpResponseReceived;
                         m_startAddImageDataCommandTime = DateTime.MinValue;
                     }
@@ -720,7 +720,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                                 m_bFailed = true;
                                 m_uploadState = UploadState.Ending;
                                 OcfHostInterface.LogError("Could not send packet {0} for {1} to {2}:{3}. Result = {4}",
-                                    m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                                    m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                             }
                             OcpCommandHandlerController.Instance.ResponseReceived -= OnOcpResponseReceived;
                             m_startAddImageDataCommandTime = DateTime.MinValue;
@@ -735,7 +735,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Ending;
                         OcfHostInterface.LogError("Time out sending packet {0} for {1} to {2}:{3}",
-                            m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                         OcpCommandHandlerController.Instance.ResponseReceived -= OnOcpResponseReceived;
                         m_startAddImageDataCommandTime = DateTime.MinValue;
                     }
@@ -767,7 +767,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Ending;
                         OcfHostInterface.LogError("Could not asynchronously send out packet {0} for {1} to {2}:{3}",
-                            m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                         m_ocaFirmwareManagerProxy.ResponseReceived -= OnOcaResponseReceived;
                         m_startAddImageDataCommandTime = DateTime.MinValue;
                     }
@@ -800,7 +800,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                                 m_bFailed = true;
                                 m_uploadState = UploadState.Ending;
                                 OcfHostInterface.LogError("Could not send packet {0} for {1} to {2}:{3}. Result = {4}",
-                                    m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                                    m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                             }
                             m_ocaFirmwareManagerProxy.ResponseReceived -= OnOcaResponseReceived;
                             m_startAddImageDataCommandTime = DateTime.MinValue;
@@ -815,7 +815,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         m_bFailed = true;
                         m_uploadState = UploadState.Ending;
                         OcfHostInterface.LogError("Time out sending packet {0} for {1} to {2}:{3}",
-                            m_packetNumber, (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            m_packetNumber, (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                         m_ocaFirmwareManagerProxy.ResponseReceived -= OnOcaResponseReceived;
                         m_startAddImageDataCommandTime = DateTime.MinValue;
                     }
@@ -838,14 +838,14 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
 
             if ("_ocp._tcp.".Equals(deviceRegistrationType, StringComparison.OrdinalIgnoreCase))
             {
-                OcfHostInterface.LogInfo("Verifying {0} image on {1}:{2}", (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                OcfHostInterface.LogInfo("Verifying {0} image on {1}:{2}", (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 OcpStatus answer = m_ocpFirmwareManagerProxy.VerifyARNIImage(m_crc);
 
                 if (OcpStatus.ST_OK != answer)
                 {
                     m_bFailed = true;
                     OcfHostInterface.LogError("Verification of {0} on {1}:{2} failed. Result = {3}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                 }
 
                 m_uploadState = UploadState.Ending;
@@ -853,7 +853,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(deviceRegistrationType, StringComparison.OrdinalIgnoreCase)
                 || FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(deviceRegistrationType, StringComparison.OrdinalIgnoreCase))
             {
-                OcfHostInterface.LogInfo("Verifying {0} image on {1}:{2}", (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                OcfHostInterface.LogInfo("Verifying {0} image on {1}:{2}", (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 DataTypes.OmneoCrc crc = new DataTypes.OmneoCrc((OcaUint32)m_crc);
                 OcaStatus answer = m_ocaFirmwareManagerProxy.VerifyImage(crc);
 
@@ -861,7 +861,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                 {
                     m_bFailed = true;
                     OcfHostInterface.LogError("Verification of {0} on {1}:{2} failed. Result = {3}",
-                        (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                        (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                 }
 
                 m_uploadState = UploadState.Ending;
@@ -897,7 +897,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     {
                         m_bFailed = true;
                         OcfHostInterface.LogError("Command for ending upload of {0} to {1}:{2} failed.",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                     }
                 }
 
@@ -926,7 +926,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                             {
                                 m_bFailed = true;
                                 OcfHostInterface.LogError("Ending upload of {0} to {1}:{2} failed. Result = {3}",
-                                    (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                                    (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                             }
                         }
                         else
@@ -938,7 +938,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                             {
                                 m_bFailed = true;
                                 OcfHostInterface.LogError("Ending upload of {0} to {1}:{2} failed. Connection was closed by the device.",
-                                    (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                                    (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                             }
                         }
                     }
@@ -948,7 +948,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                         // (180000 + 999) / 1000 rounds the timeout up to whole seconds, giving
                         // 180.
                         OcfHostInterface.LogError("Did not receive response for upload end of {0} on {1}:{2} after {3} seconds.",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, (UPLOAD_END_TIME_OUT + 999) / 1000);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, (UPLOAD_END_TIME_OUT + 999) / 1000);
                     }
 
                 }
@@ -995,7 +995,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     {
                         m_bFailed = true;
                         OcfHostInterface.LogError("Command for ending upload of {0} to {1}:{2} failed.",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port);
                     }
                 }
 
@@ -1017,7 +1017,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                             {
                                 m_bFailed = true;
                                 OcfHostInterface.LogError("Ending upload of {0} to {1}:{2} failed. Result = {3}",
-                                    (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, answer);
+                                    (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, answer);
                             }
                         }
                         else
@@ -1067,7 +1067,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                     {
                         m_bFailed = true;
                         OcfHostInterface.LogError("Did not receive response for upload end of {0} on {1}:{2} after {3} seconds.",
-                            (DataTypes.OmneoComponent)(UInt16)ComponentType, HostOrIpAddress, Port, (UPLOAD_END_TIME_OUT + 999) / 1000);
+                            (DataTypes.OmneoComponent)ComponentType, HostOrIpAddress, Port, (UPLOAD_END_TIME_OUT + 999) / 1000);
                     }
 
                 }
