@@ -47,8 +47,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
             byte[] sourceBytes = new byte[1];
 
             OcpMethodID methodID = new OcpMethodID(ARNIDEVICEFIRMWAREMANAGER_CLASSID, ARNIDEVICEFIRMWAREMANAGER_BEGINARNIIMAGEUPDATE_METHODID);
-            byte[] targetBytes;
-            return SendCommandWithResponse(methodID, sourceBytes, out targetBytes);
+            return SendCommandWithResponse(methodID, sourceBytes, out _);
         }
         /// <summary>
         /// A null data array throws when the length is read, before anything is sent.
@@ -64,7 +63,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                 // This byte is written ahead of the id, so the id starts at offset 1 and the
                 // length at offset 5.
                 writer.Write((byte)3);
-                writer.Write((UInt32)id);
+                writer.Write(id);
                 // The length is cast to UInt16, so any chunk over 65535 bytes would wrap; the
                 // 1020-byte chunk limit keeps it well inside that range.
                 writer.Write((UInt16)(data.Length));
@@ -78,8 +77,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
         }
         public OcpStatus EndAddARNIImageData(UInt32 handle)
         {
-            byte[] targetBytes = null;
-            return EndSendCommandWithResponse(handle, out targetBytes);
+            return EndSendCommandWithResponse(handle, out _);
         }
 		/// <summary>
 		/// Sends a command to VerifyARNIImage with the CRC of the complete delivered image as determined by the tool
@@ -97,12 +95,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
                 // The payload is this one leading byte followed by the 4-byte CRC in network byte
                 // order, 5 bytes in all.
                 writer.Write((byte)1);
-                writer.Write((UInt32)crc);
+                writer.Write(crc);
             }
 
             OcpMethodID methodID = new OcpMethodID(ARNIDEVICEFIRMWAREMANAGER_CLASSID, ARNIDEVICEFIRMWAREMANAGER_VERIFYARNIIMAGE_METHODID);
-            byte[] targetBytes = null;
-            return SendCommandWithResponse(methodID, sourceBytes, out targetBytes);
+            return SendCommandWithResponse(methodID, sourceBytes, out _);
 		}
         public bool BeginEndARNIImageUpdate(out UInt32 handle)
         {
@@ -115,8 +112,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
         }
         public OcpStatus EndEndARNIImageUpdate(UInt32 handle)
         {
-            byte[] targetBytes = null;
-            return EndSendCommandWithResponse(handle, out targetBytes);
+            return EndSendCommandWithResponse(handle, out _);
         }
 	}
 }
