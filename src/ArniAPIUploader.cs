@@ -17,7 +17,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
         /// rename.
         /// </summary>
         private const string OBJECT_NAME = nameof(ArniAPIUploader);
-        /// <inheritdoc cref="FirmwareComponentUploader"/>
+        /// <inheritdoc cref="ArniComponentUploader.ComponentType"/>
         public override OcpComponent ComponentType
         {
             get

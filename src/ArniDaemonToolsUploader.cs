@@ -17,7 +17,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.ArniComponent
         /// it is renamed.
         /// </summary>
         private const string OBJECT_NAME = nameof(ArniDaemonToolsUploader);
-        /// <inheritdoc cref="FirmwareComponentUploader"/>
+        /// <inheritdoc cref="ArniComponentUploader.ComponentType"/>
         public override OcpComponent ComponentType
         {
             get
